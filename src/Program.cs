@@ -13,7 +13,7 @@ namespace ShipwarsDataBaseServer
 
         static void Main(string[] args)
         {
-            IPEndPoint ipPoint = new IPEndPoint(IPAddress.Parse("203.0.113.70"), port);
+            IPEndPoint ipPoint = new IPEndPoint(IPAddress.Parse(args.Length > 0 ? args[0] : "203.0.113.70"), port);
 
             Socket listenSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
             DataBase = new SQLiteConnection("Data Source=database.db; Version=3;");
@@ -26,6 +26,7 @@ namespace ShipwarsDataBaseServer
                 Console.WriteLine("Сервер запущен. Ожидание подключений...");
 
                 DataBase.Open();
+                new SQLiteCommand("create table if not exists loginPassword(login text, password text, score integer)", DataBase).ExecuteNonQuery();
 
                 while (true)
                 {
