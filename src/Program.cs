@@ -149,7 +149,7 @@ namespace ShipwarsDataBaseServer
                     command.CommandText = "insert into loginPassword(login, password, score) values(@Login, @Pass, @score)";
                     command.Parameters.Add("@Login", System.Data.DbType.String).Value = login;
                     command.Parameters.Add("@Pass", System.Data.DbType.String).Value = password;
-                    command.Parameters.Add("@Score", System.Data.DbType.Int32).Value = 0;
+                    command.Parameters.Add("@score", System.Data.DbType.Int32).Value = 0;
                     command.ExecuteNonQuery();
 
                     Console.WriteLine(DateTime.Now.ToShortTimeString() + ": регистрация пользователя " + login + " прошла успешно");
@@ -200,7 +200,7 @@ namespace ShipwarsDataBaseServer
                 {
                     command.CommandText = "update loginPassword SET score = score + @score where login = @Login";
                     command.Parameters.Add("@Login", System.Data.DbType.String).Value = login;
-                    command.Parameters.Add("@Score", System.Data.DbType.Int32).Value  = score;
+                    command.Parameters.Add("@score", System.Data.DbType.Int32).Value  = score;
                     command.ExecuteNonQuery();
 
                     Console.WriteLine(DateTime.Now.ToShortTimeString() + ": синхронизация данных пользователя " + login + " прошла успешно");

@@ -55,5 +55,30 @@ namespace ShipwarsDataBaseServer.Tests
         {
             Assert.Equal("failedShow", server.Send("nobody?x?m"));
         }
+
+        [Fact]
+        public void RegisterTakesANewLoginOnlyOnce()
+        {
+            Assert.Equal("sucsessReg", server.Send("reg?pw?r"));
+            Assert.Equal("failedReg", server.Send("reg?pw?r"));
+        }
+
+        [Fact]
+        public void LogInNeedsTheRightPassword()
+        {
+            server.Send("log?pw?r");
+            Assert.Equal("sucsessLog", server.Send("log?pw?l"));
+            Assert.Equal("failedLog", server.Send("log?bad?l"));
+        }
+
+        [Fact]
+        public void AddedPointsSumUpInTheShownScore()
+        {
+            server.Send("sum?pw?r");
+            Assert.Equal("sucsessSync", server.Send("sum?10?s"));
+            Assert.Equal("sucsessSync", server.Send("sum?5?s"));
+            Assert.Equal("15", server.Send("sum?x?m"));
+            Assert.Equal("failedSync", server.Send("nosuch?5?s"));
+        }
     }
 }
