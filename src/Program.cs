@@ -44,6 +44,8 @@ namespace ShipwarsDataBaseServer
 
                     string message = builder.ToString();
                     string[] subs  = message.Split(new string[] {"?"}, StringSplitOptions.RemoveEmptyEntries);
+                    if (subs.Length < 3)
+                        subs = new string[] { "", "", "" };
 
                     string name = subs[0];
                     string pass = subs[1];
@@ -87,7 +89,8 @@ namespace ShipwarsDataBaseServer
                 command.Parameters.Add("@Login", System.Data.DbType.String).Value = login;
                 command.Parameters.Add("@Pass", System.Data.DbType.String).Value = password;
 
-                if (command.ExecuteReader().HasRows)
+                var request = command.ExecuteReader();
+                if (request.HasRows)
                 {
                     Console.WriteLine(DateTime.Now.ToShortTimeString() + ": авторизация пользователя " + login + " прошла успешно");
 
@@ -107,6 +110,7 @@ namespace ShipwarsDataBaseServer
                     data1 = Encoding.Unicode.GetBytes(mess);
                     handler.Send(data1);
                 }
+                request.Close();
             }
             catch (Exception ex)
             {

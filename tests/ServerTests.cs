@@ -20,7 +20,7 @@ namespace ShipwarsDataBaseServer.Tests
             new Thread(() => main.Invoke(null, new object[] { new[] { "127.0.0.1" } })) { IsBackground = true }.Start();
         }
 
-        // One connection per message, as a game client does; the reply is read until the server closes.
+        // One connection per message, as a game client does; the reply is read until the server closes, or fails after 10 s.
         public string Send(string message)
         {
             TcpClient client = null;
@@ -31,6 +31,7 @@ namespace ShipwarsDataBaseServer.Tests
             }
             using (client)
             {
+                client.ReceiveTimeout = 10000;
                 NetworkStream stream = client.GetStream();
                 byte[] data = Encoding.Unicode.GetBytes(message);
                 stream.Write(data, 0, data.Length);
@@ -53,6 +54,13 @@ namespace ShipwarsDataBaseServer.Tests
         [Fact]
         public void FreshServerShowsNoScoreForUnknownLogin()
         {
+            Assert.Equal("failedShow", server.Send("nobody?x?m"));
+        }
+
+        [Fact]
+        public void ShortMessageGetsNoReplyAndTheServerGoesOn()
+        {
+            Assert.Equal("", server.Send("bad"));
             Assert.Equal("failedShow", server.Send("nobody?x?m"));
         }
 
